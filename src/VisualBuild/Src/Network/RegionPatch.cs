@@ -27,7 +27,7 @@ public static class RegionPatch
     {
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         client.MaxResponseContentBufferSize = 32768;
-        var text = client.GetStringAsync(Endpoint + "/regions/all/regionInfo.json").GetAwaiter().GetResult();
+        var text = client.GetStringAsync((Environment.GetEnvironmentVariable("RALVIDEX_ENDPOINT") ?? Endpoint) + "/regions/all/regionInfo.json").GetAwaiter().GetResult();
         if (text.Length > 32768) throw new InvalidDataException("La configuración recibida es demasiado grande.");
         var data = JsonNode.Parse(text)!.AsObject();
         ValidatePublished(data);
