@@ -97,4 +97,30 @@ public sealed class ConnectorTests : IDisposable
         }
         finally { process.Kill(); }
     }
+
+    [Fact]
+    public void ConnectLinkMakesItsRegionCurrentAndOpensTheGame()
+    {
+        var log = Path.Combine(home, "steam.log");
+        Environment.SetEnvironmentVariable("STEAM_STANDIN_LOG", log);
+        Environment.SetEnvironmentVariable("BROWSER", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "steam")));
+        Connector.Install(file, ["us"], "us");
+        Assert.True(Connector.TryConnectRegion("ralvidex://connect?region=vrg", out var region));
+        Connector.Connect(region);
+        Assert.Equal([.. UserRegions, "RalviDex", "RalviDex-ALT"], Names(Read(file)));
+        Assert.Equal("RalviDex-ALT", Current(Read(file)));
+        Assert.Equal("vrg", Connector.SavedRegion());
+        Assert.Equal(["us", "vrg"], Connector.SavedRegions());
+        for (var wait = 0; wait < 100 && !File.Exists(log); wait++) Thread.Sleep(100);
+        Assert.Equal("steam://rungameid/945360\n", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void ConnectBeforeInstallWritesNothing()
+    {
+        var before = File.ReadAllText(file);
+        Assert.Equal("Instala la conexión a RalviDex primero.", Assert.Throws<IOException>(() => Connector.Connect("mx")).Message);
+        Assert.Equal(before, File.ReadAllText(file));
+        Assert.False(File.Exists(Connector.StatePath));
+    }
 }
