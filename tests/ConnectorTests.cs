@@ -95,7 +95,7 @@ public sealed class ConnectorTests : IDisposable
             Assert.Throws<InvalidOperationException>(() => Connector.Install(file, ["us"], "us"));
             Assert.Equal(before, File.ReadAllText(file));
         }
-        finally { process.Kill(); }
+        finally { process.Kill(); process.WaitForExit(); }
     }
 
     [Fact]
@@ -111,7 +111,7 @@ public sealed class ConnectorTests : IDisposable
         Assert.Equal("RalviDex-ALT", Current(Read(file)));
         Assert.Equal("vrg", Connector.SavedRegion());
         Assert.Equal(["us", "vrg"], Connector.SavedRegions());
-        for (var wait = 0; wait < 100 && !File.Exists(log); wait++) Thread.Sleep(100);
+        for (var wait = 0; wait < 100 && !(File.Exists(log) && File.ReadAllText(log).EndsWith('\n')); wait++) Thread.Sleep(100);
         Assert.Equal("steam://rungameid/945360\n", File.ReadAllText(log));
     }
 
