@@ -32,11 +32,11 @@ public static class Connector
     {
         try
         {
-            return RegionCatalog.Get(JsonNode.Parse(File.ReadAllText(StatePath))?["selectedRegion"]?.GetValue<string>() ?? "us").Id;
+            return RegionCatalog.Get(JsonNode.Parse(File.ReadAllText(StatePath))?["selectedRegion"]?.GetValue<string>() ?? RegionCatalog.DefaultId).Id;
         }
         catch
         {
-            return "us";
+            return RegionCatalog.DefaultId;
         }
     }
 
@@ -45,12 +45,12 @@ public static class Connector
         try
         {
             var regions = JsonNode.Parse(File.ReadAllText(StatePath))?["regions"]?.AsArray()
-                .Select(value => value!.GetValue<string>()).ToArray() ?? new[] { "us" };
+                .Select(value => value!.GetValue<string>()).ToArray() ?? new[] { RegionCatalog.DefaultId };
             return RegionCatalog.Validate(regions, SavedRegion());
         }
         catch
         {
-            return new[] { "us" };
+            return new[] { RegionCatalog.DefaultId };
         }
     }
 
@@ -157,7 +157,7 @@ public static class Connector
         foreach (var directory in Directory.GetDirectories(source)) CopyTree(directory, Path.Combine(destination, Path.GetFileName(directory)));
     }
 
-    public static string Install(string file) => Install(file, new[] { "us" }, "us");
+    public static string Install(string file) => Install(file, new[] { RegionCatalog.DefaultId }, RegionCatalog.DefaultId);
 
     public static string Install(string file, IEnumerable<string> selectedIds, string selectedId)
     {
@@ -258,7 +258,7 @@ public static class Connector
             (uri.AbsolutePath != "" && uri.AbsolutePath != "/") ||
             !string.IsNullOrEmpty(uri.Fragment) || !uri.IsDefaultPort || uri.UserInfo != "")
             return false;
-        if (uri.Query == "") { region = "us"; return true; }
+        if (uri.Query == "") { region = RegionCatalog.DefaultId; return true; }
         const string prefix = "?region=";
         if (!uri.Query.StartsWith(prefix, StringComparison.Ordinal)) return false;
         var candidate = uri.Query[prefix.Length..];
