@@ -148,13 +148,13 @@ public class InstallerWindow : Window
         scroller.Content = root;
         Content = scroller;
 
-        var ids = Connector.FindFiles().ToList();
-        files.ItemsSource = ids;
-        if (ids.Count > 0)
+        var paths = Connector.FindFiles().ToList();
+        files.ItemsSource = paths;
+        if (paths.Count > 0)
         {
             files.SelectedIndex = 0;
         }
-        status.Text = ids.Count > 0 ? "Instalación encontrada. Elige tus regiones y pulsa Instalar / Reparar." : "Abre el juego al menos una vez. Si usas otra biblioteca o prefijo, elige su regionInfo.json.";
+        status.Text = paths.Count > 0 ? "Instalación encontrada. Elige tus regiones y pulsa Instalar / Reparar." : "Abre el juego al menos una vez. Si usas otra biblioteca o prefijo, elige su regionInfo.json.";
         var savedFile = Connector.SavedFile();
         if (savedFile is not null && File.Exists(savedFile))
         {

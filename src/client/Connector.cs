@@ -164,8 +164,8 @@ public static class Connector
         var selection = RegionCatalog.Validate(selectedIds, selectedId);
         RegionPatch.AssertGameClosed();
         RegionPatch.Refresh();
-        var desired = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
-        RegionPatch.Merge(desired, selection, selectedId);
+        var current = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+        RegionPatch.Merge(current, selection, selectedId);
         var executable = InstallProtocol();
         var backup = RegionPatch.Write(file, selection, selectedId, false);
 
@@ -296,8 +296,8 @@ public static class SelfTest
             {
                 var selection = RegionCatalog.All.Where((region, index) => (mask & (1 << index)) != 0).Select(region => region.Id).ToArray();
                 File.WriteAllText(target, original.ToJsonString());
-                var invalid = File.ReadAllText(target);
-                Check(File.ReadAllText(RegionPatch.Write(target, selection, selectedId, false)) == invalid, "Backup changed");
+                var before = File.ReadAllText(target);
+                Check(File.ReadAllText(RegionPatch.Write(target, selection, selectedId, false)) == before, "Backup changed");
                 var current = JsonNode.Parse(File.ReadAllText(target))!.AsObject();
                 Check(current["Regions"]!.AsArray().Count == 4 + selection.Length, "Lost or added unselected regions");
                 Check(current["UnrelatedSetting"]!.GetValue<string>() == "keep", "Lost unrelated setting");
@@ -307,9 +307,9 @@ public static class SelfTest
             }
             var after = RegionPatch.Merge(RegionPatch.Merge(original, new[] { "us", "mx", "vrg" }, "vrg"), new[] { "mx" }, "mx");
             Check(after["Regions"]!.AsArray().Count(RegionPatch.IsOurs) == 1, "Deselecting regions did not remove them");
-            var uninstalledFirst = RegionPatch.Merge(original, new[] { "us", "mx", "vrg" }, "us");
-            uninstalledFirst["CurrentRegionIdx"] = 3;
-            var uninstalled = RegionPatch.Remove(uninstalledFirst);
+            var installed = RegionPatch.Merge(original, new[] { "us", "mx", "vrg" }, "us");
+            installed["CurrentRegionIdx"] = 3;
+            var uninstalled = RegionPatch.Remove(installed);
             Check(uninstalled["Regions"]!.AsArray().Count == 4, "Uninstall lost unrelated regions");
             Check(uninstalled["Regions"]![uninstalled["CurrentRegionIdx"]!.GetValue<int>()]!["Name"]!.GetValue<string>() == "Other community", "Uninstall changed selected unrelated region");
             File.WriteAllText(target, "{\"unrelated\":true}");
